@@ -42,7 +42,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
             // on only after this call returns.
             mSA.Align("ALL");
             mSA.InternalReferenceOutState = true;
-            return Agilent.TMFramework.ComponentModel.PrimaryOutcome.Aborted;
+            return Agilent.TMFramework.ComponentModel.PrimaryOutcome.Pass;
         }
     }
 }

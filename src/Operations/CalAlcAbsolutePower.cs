@@ -67,9 +67,8 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
         protected override void UserSetup()
         {
             base.UserSetup();
-            // Status starts as Canceled and is only changed to Fail elsewhere. UserRun returns it
-            // as it stands, and the pass flags do not change it.
-            Status = PrimaryOutcome.Canceled; // Assume this test is aborted unless we actually run the test.
+            // Status is Canceled until UserRun starts and sets it to Pass; failures then lower it to Fail.
+            Status = PrimaryOutcome.Canceled;
             mDut.ClearErrorQueue();
             mNames = SlugUtilities.GetNames(mDut);
             mDut.WriteLatch(mNames.AlcSpeedupLatchName, 2);
@@ -158,6 +157,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
 
         public override PrimaryOutcome UserRun(Object[] vars)
         {
+            Status = PrimaryOutcome.Pass;
             // If at 2000 MHz, 0 dBm, then amp must be at ref path
             // and attenuator must be bypassed.
             mDut.Amplitude_dBm = 0;

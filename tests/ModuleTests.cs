@@ -1,0 +1,42 @@
+using System;
+using Agilent.CalTest.Common.BaseTypes;
+using Agilent.Etms.MeasurementDrivers;
+using Agilent.Etms.MeasurementDrivers.Interfaces;
+using Agilent.Etms.MeasurementDrivers.SS;
+using Xunit;
+
+public class ModuleTests
+{
+    [Fact]
+    public void EveryOperationIsInTheOneGroup()
+    {
+        using (var executive = TestBench.Start())
+        {
+            Assert.Equal(13, executive.Operations.Count);
+            foreach (int id in executive.Operations.Keys)
+                Assert.Equal("CRFSource Alignments", executive.Module.GetOperationGroupName(id));
+        }
+    }
+
+    [Fact]
+    public void OperationsShareTheDriversThatTheWrapperBuilds()
+    {
+        var executive = TestBench.Start();
+        TmrMeasurementModule first = executive.CreateOperation(100);
+        TmrMeasurementModule second = executive.CreateOperation(120);
+
+        object dut = first.SubmoduleService.GetSubmodule(first, "DUT", typeof(ISlugAdjustment));
+        Assert.IsType<SlugAdjustmentDriver>(dut);
+        Assert.Same(dut, second.SubmoduleService.GetSubmodule(second, "DUT", typeof(ISlugAdjustment)));
+        Assert.IsType<XsaSpectrumAnalyzer>(second.SubmoduleService.GetSubmodule(second, "SA", typeof(ISpectrumAnalyzer)));
+        Assert.IsType<PowerMeterDriver>(second.SubmoduleService.GetSubmodule(second, "PM", typeof(IPowerMeter)));
+
+        Exception error = Assert.Throws<Exception>(() => first.SubmoduleService.GetSubmodule(first, "DUT2", typeof(ISlugAdjustment)));
+        Assert.Contains("could not find a match for DUT2", error.Message);
+
+        bool released = false;
+        first.SubmoduleService.Disposed += (sender, e) => released = true;
+        executive.Dispose();
+        Assert.True(released);
+    }
+}
