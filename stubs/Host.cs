@@ -89,7 +89,8 @@ namespace Agilent.CalTest.Common.BaseTypes
         protected abstract void ApplyCalArrays();
 
         /// <summary>
-        /// Runs the operation as the host does; cleanup runs also after an exception, which is passed on.
+        /// Runs the operation as the host does; after an exception the run is Aborted, cleanup still
+        /// runs, and the exception is passed on.
         /// </summary>
         internal PrimaryOutcome Execute(object[] vars)
         {
@@ -99,6 +100,11 @@ namespace Agilent.CalTest.Common.BaseTypes
                 UserAssemble();
                 UserSetup();
                 Status = UserRun(vars);
+            }
+            catch
+            {
+                Status = PrimaryOutcome.Aborted;
+                throw;
             }
             finally
             {

@@ -343,6 +343,7 @@ namespace Simulation
             double prelevel = ReadLatch("PrelevelDacName") / 65535;
             switch (node)
             {
+                case "ABUS_ACOM":
                 case "AbusGround": return 0.004;
                 case "Abus2_5VRef_Pos": return 2.5 * 1.002 + 0.004;
                 case "Abus2_5VRef_Neg": return -2.5 * 1.002 + 0.004;
