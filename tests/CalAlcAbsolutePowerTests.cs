@@ -15,7 +15,7 @@ public class CalAlcAbsolutePowerTests
         using (var executive = TestBench.Start())
         {
             Unit unit = executive.Bench.Unit;
-            KeepColumns(unit, 0, 2);    // 10 and 1000 MHz: one sensor zeroing
+            TestBench.KeepColumns(unit, 0, 2);    // 10 and 1000 MHz: one sensor zeroing
 
             Assert.Equal(PrimaryOutcome.Pass, executive.Run(103, null));
 
@@ -58,7 +58,7 @@ public class CalAlcAbsolutePowerTests
         using (var executive = TestBench.Start())
         {
             Unit unit = executive.Bench.Unit;
-            KeepColumns(unit, 0, 1);
+            TestBench.KeepColumns(unit, 0, 1);
             unit.CalArray("FrequencyIndexArrayName")[1] = unit.MaxFrequency_MHz + 1000;
 
             Assert.Equal(PrimaryOutcome.Pass, executive.Run(103, null));
@@ -74,19 +74,6 @@ public class CalAlcAbsolutePowerTests
         }
     }
 
-    /// <summary>
-    /// Keeps only the given columns of every array over the frequency index (1-D and 2-D).
-    /// </summary>
-    private static void KeepColumns(Unit unit, params int[] columns)
-    {
-        int count = unit.CalArray("FrequencyIndexArrayName").Count;
-        foreach (string name in unit.CalArrays.Keys.ToList())
-        {
-            List<double> array = unit.CalArrays[name];
-            if (array.Count % count == 0)
-                unit.WriteCalArray(name, Enumerable.Range(0, array.Count / count).SelectMany(row => columns.Select(c => array[row * count + c])));
-        }
-    }
 
     /// <summary>
     /// Puts the unit in the ref path's closed-loop state at index i: default attenuators, mod offset and ref DAC.

@@ -19,7 +19,7 @@ public class CalNewOpenLoopTests
         using (var executive = TestBench.Start())
         {
             Unit unit = executive.Bench.Unit;
-            KeepColumns(unit, 0, 6);    // 10 MHz (het band) and 6000 MHz, where the top rows max out
+            TestBench.KeepColumns(unit, 0, 6);    // 10 MHz (het band) and 6000 MHz, where the top rows max out
 
             Assert.Equal(PrimaryOutcome.Pass, executive.Run(107, null));
 
@@ -66,7 +66,7 @@ public class CalNewOpenLoopTests
         using (var executive = TestBench.Start())
         {
             Unit unit = executive.Bench.Unit;
-            KeepColumns(unit, 0, 1);
+            TestBench.KeepColumns(unit, 0, 1);
             unit.CalArray("FrequencyIndexArrayName")[1] = unit.MaxFrequency_MHz + 1000;
 
             Assert.Equal(PrimaryOutcome.Pass, executive.Run(107, null));
@@ -82,19 +82,6 @@ public class CalNewOpenLoopTests
         }
     }
 
-    /// <summary>
-    /// Keeps only the given columns of every array over the frequency index (1-D and 2-D).
-    /// </summary>
-    private static void KeepColumns(Unit unit, params int[] columns)
-    {
-        int count = unit.CalArray("FrequencyIndexArrayName").Count;
-        foreach (string name in unit.CalArrays.Keys.ToList())
-        {
-            List<double> array = unit.CalArrays[name];
-            if (array.Count % count == 0)
-                unit.WriteCalArray(name, Enumerable.Range(0, array.Count / count).SelectMany(row => columns.Select(c => array[row * count + c])));
-        }
-    }
 
     /// <summary>
     /// Puts the unit at column c's frequency and open-loop mod offset, with the row's ref DAC and the

@@ -18,7 +18,7 @@ public class NewCalAttenuatorTests
             Unit unit = executive.Bench.Unit;
             // 2000 MHz cross-calibrates low at 44 dB, 4500 MHz at 30 dB.
             double[] freqs = { 2000, 4500 };
-            KeepFrequencies(unit, 3, 5);
+            TestBench.KeepColumns(unit, 3, 5);
             // Rows 5 on (8 dB and up) are the result: start them at 0.
             List<double> start = unit.CalArray("AttenFlatnessArrayName");
             for (int i = 5 * freqs.Length; i < start.Count; i++)
@@ -60,7 +60,7 @@ public class NewCalAttenuatorTests
         using (var executive = TestBench.Start())
         {
             Unit unit = executive.Bench.Unit;
-            KeepFrequencies(unit, 3);
+            TestBench.KeepColumns(unit, 3);
 
             Assert.Equal(PrimaryOutcome.Pass, executive.Run(111, null));
 
@@ -78,18 +78,5 @@ public class NewCalAttenuatorTests
     {
         int[] weights = { 2, 4, 8, 16, 30, 2, 4, 8, 16, 30 };
         return Enumerable.Range(0, 10).Where(bit => (latch >> bit & 1) == 0).Sum(bit => weights[bit]);
-    }
-
-    /// <summary>
-    /// Keeps only these columns of the frequency index in every array laid out over it.
-    /// </summary>
-    static void KeepFrequencies(Unit unit, params int[] columns)
-    {
-        int count = unit.CalArray("FrequencyIndexArrayName").Count;
-        foreach (string name in unit.CalArrays.Keys.ToList())
-        {
-            if (unit.CalArrays[name].Count % count == 0)
-                unit.CalArrays[name] = unit.CalArrays[name].Where((value, i) => columns.Contains(i % count)).ToList();
-        }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using Agilent.CalTest.Modules.CRFSourceCalibration;
+using Simulation;
 using TestHost;
 using Xunit;
 
@@ -23,5 +25,19 @@ static class TestBench
         Directory.CreateDirectory(folder);
         Directory.SetCurrentDirectory(folder);
         return new Executive(new CRFSourceCalibrationModule(), UnitData);
+    }
+
+    /// <summary>
+    /// Keeps only the given columns (in ascending order) of every array laid out over the frequency
+    /// index, 1-D and 2-D.
+    /// </summary>
+    public static void KeepColumns(Unit unit, params int[] columns)
+    {
+        int count = unit.CalArray("FrequencyIndexArrayName").Count;
+        foreach (string name in unit.CalArrays.Keys.ToList())
+        {
+            if (unit.CalArrays[name].Count % count == 0)
+                unit.CalArrays[name] = unit.CalArrays[name].Where((value, i) => columns.Contains(i % count)).ToList();
+        }
     }
 }
