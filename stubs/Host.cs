@@ -89,17 +89,19 @@ namespace Agilent.CalTest.Common.BaseTypes
         protected abstract void ApplyCalArrays();
 
         /// <summary>
-        /// Runs the operation as the host does; after an exception the run is Aborted, cleanup still
-        /// runs, and the exception is passed on.
+        /// Runs the operation as the host does and hands back what UserRun returns; Status stays as the
+        /// operation set it. After an exception the run is Aborted, cleanup still runs, and the
+        /// exception is passed on.
         /// </summary>
         internal PrimaryOutcome Execute(object[] vars)
         {
+            PrimaryOutcome outcome;
             Status = PrimaryOutcome.Pass;
             try
             {
                 UserAssemble();
                 UserSetup();
-                Status = UserRun(vars);
+                outcome = UserRun(vars);
             }
             catch
             {
@@ -110,7 +112,7 @@ namespace Agilent.CalTest.Common.BaseTypes
             {
                 UserCleanup();
             }
-            return Status;
+            return outcome;
         }
     }
 

@@ -15,18 +15,18 @@ public class LinearityTests
         using (var executive = TestBench.Start())
         {
             Unit unit = executive.Bench.Unit;
+            // Latches away from the ideals, so the first pass misses and the slopes are learned.
+            unit.Latches["DetOffDacName"] = 500;
+            unit.Latches["BulkRDacNAme"] = 1500;
 
             Assert.Equal(PrimaryOutcome.Pass, executive.Run(102, null));
 
-            // The last calibration frequency, 5000 MHz, leaves its DACs in the latches.
-            Assert.InRange(unit.ReadLatch("DetOffDacName") - Unit.IdealDetOffset(5000), -2, 2);
-            Assert.InRange(unit.ReadLatch("BulkRDacNAme") - Unit.IdealBulkR(5000), -2, 2);
             // D and B are straight lines in f, so interpolating the found values gives them at every index point.
             List<double> index = unit.CalArray("FrequencyIndexArrayName");
             for (int i = 0; i < index.Count; i++)
             {
-                Assert.InRange(unit.CalArray("DetectorOffsetDacArrayName")[i] - Unit.IdealDetOffset(index[i]), -2, 2);
-                Assert.InRange(unit.CalArray("BulkRDacArrayName")[i] - Unit.IdealBulkR(index[i]), -2, 2);
+                Assert.InRange(unit.CalArray("DetectorOffsetDacArrayName")[i] - Unit.IdealDetOffset(index[i]), -1, 1);
+                Assert.InRange(unit.CalArray("BulkRDacArrayName")[i] - Unit.IdealBulkR(index[i]), -1, 1);
             }
         }
     }

@@ -47,7 +47,7 @@ public class PowerArrayFilesTests
     }
 
     [Fact]
-    public void DownloadLoadsEachDefaultFileIntoTheUnit()
+    public void DownloadLoadsEachDefaultFileIntoTheUnitAndStoresIt()
     {
         using (var executive = TestBench.Start())
         {
@@ -55,11 +55,15 @@ public class PowerArrayFilesTests
             CopyDefaults(null);
             foreach (string name in mDefaults)
                 unit.WriteCalArray(name, new double[0]);
+            unit.StoreCal();
 
             Assert.Equal(PrimaryOutcome.Success, executive.Run(115, null));
 
             foreach (string name in mDefaults)
+            {
                 Assert.Equal(Values(@"C:\" + name + ".csv"), unit.CalArray(name));
+                Assert.Equal(unit.CalArray(name), unit.StoredCalArrays[name]);
+            }
         }
     }
 

@@ -4,16 +4,16 @@ using Xunit;
 public class StoreCalToEpromTests
 {
     [Fact]
-    public void ChangedWorkingArrayReachesTheStoredCopy()
+    public void ChangedWorkingArrayReachesTheEepromCopy()
     {
         using (var executive = TestBench.Start())
         {
             var unit = executive.Bench.Unit;
             unit.CalArrays["KVArrayName"][0] += 1;
-            Assert.NotEqual(unit.CalArrays["KVArrayName"], unit.StoredCalArrays["KVArrayName"]);
+            Assert.NotEqual(unit.CalArrays["KVArrayName"], unit.EepromCalArrays["KVArrayName"]);
 
             Assert.Equal(PrimaryOutcome.Pass, executive.Run(130, null));
-            Assert.Equal(unit.CalArrays["KVArrayName"], unit.StoredCalArrays["KVArrayName"]);
+            Assert.Equal(unit.CalArrays["KVArrayName"], unit.EepromCalArrays["KVArrayName"]);
         }
     }
 }

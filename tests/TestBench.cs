@@ -10,7 +10,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Starts the host stand-in on a fresh bench built from stubs/data/unit, in a working folder of its own.
+/// Starts the host stand-in on a fresh bench built from stubs/data/unit, in the tests' working folder,
+/// emptied at each start.
 /// </summary>
 static class TestBench
 {
@@ -21,7 +22,10 @@ static class TestBench
 
     public static Executive Start()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "crfs-test-" + Guid.NewGuid().ToString("N"));
+        string folder = Path.Combine(Path.GetTempPath(), "crfs-test");
+        Directory.SetCurrentDirectory(Path.GetTempPath());
+        if (Directory.Exists(folder))
+            Directory.Delete(folder, true);
         Directory.CreateDirectory(folder);
         Directory.SetCurrentDirectory(folder);
         return new Executive(new CRFSourceCalibrationModule(), UnitData);

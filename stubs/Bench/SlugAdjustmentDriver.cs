@@ -88,7 +88,7 @@ namespace Agilent.Etms.MeasurementDrivers.SS
         public void Reset() { mUnit.Reset(); }
         public void RefreshCals() { }
         public void StoreCal(string which) { mUnit.StoreCal(); }
-        public void StoreCalToEeprom() { mUnit.StoreCal(); }
+        public void StoreCalToEeprom() { mUnit.StoreCalToEeprom(); }
         public void HostAlignmentsOff() { }
         public void HostSingleSweep() { }
         public void HostTakeSweep() { }

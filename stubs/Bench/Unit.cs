@@ -38,6 +38,7 @@ namespace Simulation
                     ReadCsv(file).SelectMany(fields => fields.Skip(1)).Select(Parse).ToList();
             }
             StoredCalArrays = CopyArrays(CalArrays);
+            EepromCalArrays = CopyArrays(CalArrays);
             Errors = new Queue<string>();
         }
 
@@ -48,9 +49,14 @@ namespace Simulation
         public Dictionary<string, List<double>> CalArrays { get; private set; }
 
         /// <summary>
-        /// The copy of the cal arrays taken by StoreCal and StoreCalToEeprom.
+        /// The copy of the cal arrays taken by StoreCal.
         /// </summary>
         public Dictionary<string, List<double>> StoredCalArrays { get; private set; }
+
+        /// <summary>
+        /// The copy of the cal arrays taken by StoreCalToEeprom.
+        /// </summary>
+        public Dictionary<string, List<double>> EepromCalArrays { get; private set; }
 
         /// <summary>
         /// Pending errors as "code,text", oldest first.
@@ -147,6 +153,11 @@ namespace Simulation
         public void StoreCal()
         {
             StoredCalArrays = CopyArrays(CalArrays);
+        }
+
+        public void StoreCalToEeprom()
+        {
+            EepromCalArrays = CopyArrays(CalArrays);
         }
 
         public string GetError()
