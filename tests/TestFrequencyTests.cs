@@ -28,12 +28,16 @@ public class TestFrequencyTests
     {
         bool[] measured = new Frame().Measured(10, 30, 50, 90, 200, 250, 300, 400, 1000, 1050, 3000, 4500, 5000, 6000, 10000);
         Assert.Equal(new[] { true, false, true, true, true, false, true, true, true, true, true, true, false, false, false }, measured);
+        // 800, 1500 and 2500 lie in bands of their own, with neighbours outside every band.
+        Assert.Equal(new[] { true, true, true, true, true, true, true, false },
+            new Frame().Measured(10, 800, 1050, 1500, 2250, 2500, 2800, 10000));
     }
 
     [Fact]
     public void BandEdgesAndNearMissesOfTheExactPointsAreOutside()
     {
-        Assert.Equal(new[] { true, false, false, false, false, false }, new Frame().Measured(10, 60, 110, 2200, 2250, 10000));
+        Assert.Equal(new[] { true, false, false, false, false, false, false, false, false },
+            new Frame().Measured(10, 60, 76, 110, 380, 960, 2200, 2250, 10000));
         Assert.Equal(new[] { true, false, false, false, false, false, false }, new Frame().Measured(10, 20, 999, 1001, 2999, 3001, 10000));
     }
 
