@@ -16,6 +16,7 @@ public class CalAlcAbsolutePowerTests
         {
             Unit unit = executive.Bench.Unit;
             TestBench.KeepColumns(unit, 0, 2);    // 10 and 1000 MHz: one sensor zeroing
+            unit.WriteCalArray("ModOffsetNomArrayName", new double[2]);
 
             Assert.Equal(PrimaryOutcome.Pass, executive.Run(103, null));
 
@@ -36,7 +37,8 @@ public class CalAlcAbsolutePowerTests
                 SetRefPathState(unit, i, refDac[i], modOffset[i]);
                 Assert.InRange(power[i], -20, 10);
                 Assert.Equal(unit.SetLevel_dBm + 0.05, power[i], 0.001);
-                // The ref DAC zeroes the integrator (0.02 V, 4 dB a volt); the mod offset is 5 dB (500 counts) down.
+                // The ref DAC zeroes the integrator (0.02 V, 4 dB a volt); the mod offset is 5 dB (500 counts)
+                // below the open loop's, within the iteration's 0.05 dB.
                 Assert.InRange(unit.Headroom_dB, -0.081, 0.081);
                 Assert.InRange(modOffsetOpenLoop[i] - modOffset[i], 495, 505);
 

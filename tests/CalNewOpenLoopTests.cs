@@ -29,11 +29,14 @@ public class CalNewOpenLoopTests
             List<List<double>> closedAT3 = unit.TwoDimCalArray("AT3AttenName");
             List<List<double>> refDac = unit.TwoDimCalArray("RefDacArrayName");
             List<double> boost = unit.CalArray("AlcBoostArrayName");
+            // At 10 MHz every row levels, so the boost is the top row's +20 dBm; at 6000 MHz the attenuators
+            // max out and the boost is the first maxed row's power plus the attenuation it fell short by.
+            Assert.Equal(20, boost[0]);
+            Assert.Equal(18.25, boost[1], 3);
             int rows = refDac.Count;
 
             for (int c = 0; c < 2; c++)
             {
-                Assert.InRange(boost[c], 10, -29 + rows - 1);
                 double below = 0;
                 for (int r = 0; r < rows; r++)
                 {
