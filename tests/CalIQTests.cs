@@ -78,6 +78,25 @@ public class CalIQTests
         }
     }
 
+    [Fact]
+    public void StoredIOffsetOutOfItsRangeFailsAndWritesNothing()
+    {
+        using (var executive = TestBench.Start())
+        {
+            Unit unit = executive.Bench.Unit;
+            // Index 1 (500 MHz) lies inside 10..1000 MHz; the I offset DAC spans -1023..1023.
+            unit.CalArray("IOffsetArrayName")[1] = 2000;
+            var before = new Dictionary<string, List<double>>();
+            foreach (string name in mArrays)
+                before[name] = new List<double>(unit.CalArray(name));
+
+            Assert.Equal(PrimaryOutcome.Fail, executive.Run(118, new object[] { "10", "1000", "1", "0.7" }));
+
+            foreach (string name in mArrays)
+                Assert.Equal(before[name], unit.CalArray(name));
+        }
+    }
+
     /// <summary>
     /// Each IQ delta is about -10/ln(10) times its setting's error in model units (rad, gain ratio, offset).
     /// </summary>

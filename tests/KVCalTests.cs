@@ -51,6 +51,21 @@ public class KVCalTests
     }
 
     [Fact]
+    public void RepeatedPointTakesThePreviousPointsSetting()
+    {
+        using (var executive = TestBench.Start())
+        {
+            executive.Bench.Unit.CalArrays["VCOIndexArrayName"] = new List<double> { 1000000, 6000000, 6000000 };
+
+            Assert.Equal(PrimaryOutcome.Pass, executive.Run(104, null));
+
+            double setting = ExpectedSetting(6000);
+            Assert.NotEqual(ExpectedSetting(1000), setting);
+            Assert.Equal(new List<double> { ExpectedSetting(1000), setting, setting }, executive.Bench.Unit.CalArrays["KVArrayName"]);
+        }
+    }
+
+    [Fact]
     public void PointAboveTheUnitsRangeFailsButTheArrayIsWritten()
     {
         using (var executive = TestBench.Start())

@@ -71,6 +71,20 @@ public class NewCalAttenuatorTests
         }
     }
 
+    [Fact]
+    public void CorrectionOverFifteenDbFails()
+    {
+        using (var executive = TestBench.Start())
+        {
+            Unit unit = executive.Bench.Unit;
+            TestBench.KeepColumns(unit, 3);
+            // The 6 dB flatness sets the hi xcal term, which every step below the lo xcal adds.
+            unit.CalArray("AttenFlatnessArrayName")[4] = 15.2;
+
+            Assert.Equal(PrimaryOutcome.Fail, executive.Run(111, null));
+        }
+    }
+
     /// <summary>
     /// The dB of the sections in the path (latch bit 0) of a step attenuator latch.
     /// </summary>
