@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Reflection;
 using Agilent.CalTest.Common.Services;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.TMFramework.ComponentModel;
@@ -32,8 +31,6 @@ namespace Agilent.CalTest.Common.BaseTypes
     public abstract class TmrMeasurementModule : Component
     {
         static readonly PauseService mPauseService = new PauseService();
-        int mTotalSteps;
-        int mSteps;
 
         protected TmrMeasurementModule(IContainer container)
         {
@@ -65,15 +62,15 @@ namespace Agilent.CalTest.Common.BaseTypes
             get { return mPauseService; }
         }
 
+        /// <summary>
+        /// Progress is for the host's display; this host shows none.
+        /// </summary>
         public void SetProgressBarTotalSteps(int steps)
         {
-            mTotalSteps = steps;
-            mSteps = 0;
         }
 
         public void IncrementProgress()
         {
-            mSteps++;
         }
 
         protected virtual void UserAssemble() { }

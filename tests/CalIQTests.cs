@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Agilent.TMFramework.ComponentModel;
 using Simulation;
 using Xunit;
@@ -37,17 +38,14 @@ public class CalIQTests
             Unit unit = executive.Bench.Unit;
             // DC mode works at the frequency the unit is tuned to; vars[0] only picks the ref DAC.
             unit.Frequency_MHz = 2000;
-            var before = new Dictionary<string, List<double>>();
-            foreach (string name in mArrays)
-                before[name] = new List<double>(unit.CalArray(name));
+            List<List<double>> before = IqArrays(unit);
 
             Assert.Equal(PrimaryOutcome.Pass, executive.Run(118, new object[] { "2000", "2000", "1", "0.7" }));
 
             // Tolerances are 2.5 times tighter than vs frequency.
             AssertNearIdeal(2000, unit.ReadLatch("IQQuadDacName"), unit.ReadLatch("IQFeldsparGainRatio"),
                 unit.ReadLatch("IOffsetDacName"), unit.ReadLatch("QOffsetDacName"), 1.5 / 2.5);
-            foreach (string name in mArrays)
-                Assert.Equal(before[name], unit.CalArray(name));
+            Assert.Equal(before, IqArrays(unit));
         }
     }
 
@@ -86,15 +84,20 @@ public class CalIQTests
             Unit unit = executive.Bench.Unit;
             // Index 1 (500 MHz) lies inside 10..1000 MHz; the I offset DAC spans -1023..1023.
             unit.CalArray("IOffsetArrayName")[1] = 2000;
-            var before = new Dictionary<string, List<double>>();
-            foreach (string name in mArrays)
-                before[name] = new List<double>(unit.CalArray(name));
+            List<List<double>> before = IqArrays(unit);
 
             Assert.Equal(PrimaryOutcome.Fail, executive.Run(118, new object[] { "10", "1000", "1", "0.7" }));
 
-            foreach (string name in mArrays)
-                Assert.Equal(before[name], unit.CalArray(name));
+            Assert.Equal(before, IqArrays(unit));
         }
+    }
+
+    /// <summary>
+    /// Copies of the four IQ arrays as they stand.
+    /// </summary>
+    static List<List<double>> IqArrays(Unit unit)
+    {
+        return mArrays.Select(name => new List<double>(unit.CalArray(name))).ToList();
     }
 
     /// <summary>
