@@ -368,6 +368,7 @@ base()
             catch
             {
                 detectorV = double.NaN;
+                Status = PrimaryOutcome.Fail;
             }
             return (MiscUtils.pround(interpolatedValue, 0));
         }
@@ -544,6 +545,7 @@ base()
         protected override void UserCleanup()
         {
             base.UserCleanup();
+            mDut.UnlockLatch(mNames.AlcSpeedupLatchName);
             mDut.UnlockLatch(mNames.AttenRouting);
             mDut.UnlockLatch(mNames.AttenLatchName);
         }

@@ -189,6 +189,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration
         protected override void UserCleanup()
         {
             base.UserCleanup();
+            mDut.UnlockLatch(mNames.AlcSpeedupLatchName);
             mDut.UnlockLatch(mNames.AttenRouting);
             mDut.UnlockLatch(mNames.AttenLatchName);
         }//end of UserCleanup
@@ -212,8 +213,9 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration
                 {
                     s = sr.ReadLine();
                     split = s.Split(new char[] { ',' });
-                    mAT1Default.Add(Convert.ToDouble(split[1]));
+                    mAT1Default.Add(Convert.ToDouble(split[1], CultureInfo.InvariantCulture));
                 } while (sr.EndOfStream == false);
+                sr.Close();
 
                 inputfileStream = new FileStream("C:\\AT2Default.csv", FileMode.Open, FileAccess.Read);
                 sr = new StreamReader(inputfileStream);
@@ -222,8 +224,9 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration
                 {
                     s = sr.ReadLine();
                     split = s.Split(new char[] { ',' });
-                    mAT2Default.Add(Convert.ToDouble(split[1]));
+                    mAT2Default.Add(Convert.ToDouble(split[1], CultureInfo.InvariantCulture));
                 } while (sr.EndOfStream == false);
+                sr.Close();
 
                 inputfileStream = new FileStream("C:\\AT3Default.csv", FileMode.Open, FileAccess.Read);
                 sr = new StreamReader(inputfileStream);
@@ -232,8 +235,9 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration
                 {
                     s = sr.ReadLine();
                     split = s.Split(new char[] { ',' });
-                    mAT3Default.Add(Convert.ToDouble(split[1]));
+                    mAT3Default.Add(Convert.ToDouble(split[1], CultureInfo.InvariantCulture));
                 } while (sr.EndOfStream == false);
+                sr.Close();
 
                 inputfileStream = new FileStream("C:\\Tops1Default.csv", FileMode.Open, FileAccess.Read);
                 sr = new StreamReader(inputfileStream);
@@ -242,8 +246,9 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration
                 {
                     s = sr.ReadLine();
                     split = s.Split(new char[] { ',' });
-                    mTops1Default.Add(Convert.ToDouble(split[1]));
+                    mTops1Default.Add(Convert.ToDouble(split[1], CultureInfo.InvariantCulture));
                 } while (sr.EndOfStream == false);
+                sr.Close();
 
                 inputfileStream = new FileStream("C:\\Tops2Default.csv", FileMode.Open, FileAccess.Read);
                 sr = new StreamReader(inputfileStream);
@@ -252,8 +257,9 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration
                 {
                     s = sr.ReadLine();
                     split = s.Split(new char[] { ',' });
-                    mTops2Default.Add(Convert.ToDouble(split[1]));
+                    mTops2Default.Add(Convert.ToDouble(split[1], CultureInfo.InvariantCulture));
                 } while (sr.EndOfStream == false);
+                sr.Close();
 
             }
             else
@@ -720,12 +726,13 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration
                 }
                 else
                 {
-                    // A frequency that is skipped inherits every row of the column to its left.
-                    // Column 0 keeps its zeros.
+                    // A frequency that is skipped inherits every row and the boost of the column
+                    // to its left. Column 0 keeps its zeros.
                     for (mAmpIndex = 0; mAmpIndex < mRefDacArray.Count; mAmpIndex++)
                     {
                         if (mFreqIndex > 0)
                         {
+                            mIQBoostArray[mFreqIndex] = mIQBoostArray[mFreqIndex - 1];
                             mAT12TopsArrayOpenLoop[mAmpIndex][mFreqIndex] = mAT12TopsArrayOpenLoop[mAmpIndex][mFreqIndex - 1];
                             mAT3ArrayOpenLoop[mAmpIndex][mFreqIndex] = mAT3ArrayOpenLoop[mAmpIndex][mFreqIndex - 1];
 

@@ -81,4 +81,20 @@ public class CalALCTests
             Assert.InRange(unit.TwoDimCalArray("DetectorArrayName")[49][0], 1.499, 1.501);
         }
     }
+
+    [Fact]
+    public void GainReversalAtTheSecondLevelFails()
+    {
+        using (var executive = TestBench.Start())
+        {
+            Unit unit = executive.Bench.Unit;
+            // Only 10 MHz is measured; a detector offset DAC 3100 counts off makes the power fall as the
+            // ref DAC rises below 1800, so the second level reverses and rows above the first level
+            // can't be interpolated.
+            unit.WriteCalArray("FrequencyIndexArrayName", Enumerable.Repeat(10.0, 7));
+            unit.Latches["DetOffDacName"] = 5000;
+
+            Assert.Equal(PrimaryOutcome.Fail, executive.Run(105, null));
+        }
+    }
 }

@@ -74,6 +74,9 @@ public class CalNewOpenLoopTests
 
             Assert.Equal(PrimaryOutcome.Pass, executive.Run(107, null));
 
+            List<double> boost = unit.CalArray("AlcBoostArrayName");
+            Assert.True(boost[0] >= 10);
+            Assert.Equal(boost[0], boost[1]);
             foreach (string name in new[] { "AT12AttenOpenLoopName", "AT3AttenOpenLoopName", "AT12AttenName", "AT3AttenName" })
             {
                 foreach (List<double> row in unit.TwoDimCalArray(name))

@@ -31,8 +31,9 @@ public class ModuleTests
         Assert.IsType<XsaSpectrumAnalyzer>(second.SubmoduleService.GetSubmodule(second, "SA", typeof(ISpectrumAnalyzer)));
         Assert.IsType<PowerMeterDriver>(second.SubmoduleService.GetSubmodule(second, "PM", typeof(IPowerMeter)));
 
-        Exception error = Assert.Throws<Exception>(() => first.SubmoduleService.GetSubmodule(first, "DUT2", typeof(ISlugAdjustment)));
-        Assert.Contains("could not find a match for DUT2", error.Message);
+        // The equipment service's own error reaches the caller.
+        ArgumentException error = Assert.Throws<ArgumentException>(() => first.SubmoduleService.GetSubmodule(first, "DUT2", typeof(ISlugAdjustment)));
+        Assert.Contains("No equipment named DUT2", error.Message);
 
         bool released = false;
         first.SubmoduleService.Disposed += (sender, e) => released = true;

@@ -26,6 +26,9 @@ public class NewCalAttenuatorTests
 
             Assert.Equal(PrimaryOutcome.Pass, executive.Run(111, null));
 
+            // The last lo xcal, at 4500 MHz, left that frequency's default AT3 plus (2048 - 39) / 50 dB.
+            double at3 = unit.CalArray("AT3DefaultArrayName")[1] + (2048 - 39) / 50.0 / 0.25;
+            Assert.InRange(255 - unit.ReadLatch("AT3") - at3, -0.5, 0.5);
             Assert.True(File.Exists(@"C:\AttenFlatnessArrayName.csv") && File.Exists(@"C:\AttenSelectionArrayName.csv"));
             List<List<double>> flatness = unit.TwoDimCalArray("AttenFlatnessArrayName");
             List<List<double>> selection = unit.TwoDimCalArray("AttenSelectionArrayName");

@@ -47,6 +47,18 @@ public class PowerArrayFilesTests
     }
 
     [Fact]
+    public void ExtractFailsWhenAFileCannotBeWritten()
+    {
+        using (var executive = TestBench.Start())
+        {
+            // A folder in the place of the last array's file makes its write throw.
+            Directory.CreateDirectory(@"C:\TCArrayName.csv");
+
+            Assert.Equal(PrimaryOutcome.Fail, executive.Run(116, null));
+        }
+    }
+
+    [Fact]
     public void DownloadLoadsEachDefaultFileIntoTheUnitAndStoresIt()
     {
         using (var executive = TestBench.Start())

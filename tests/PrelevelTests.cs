@@ -38,11 +38,11 @@ public class PrelevelTests
     }
 
     [Fact]
-    public void PointBelow375MHzTakesTheValue1500MHzHigher()
+    public void SkippedPointsTakeMeasuredValues()
     {
         using (var executive = TestBench.Start())
         {
-            executive.Bench.Unit.CalArrays["IQFrequencyIndexArrayName"] = new List<double> { 300, 1000, 2000 };
+            executive.Bench.Unit.CalArrays["IQFrequencyIndexArrayName"] = new List<double> { 300, 1000, 2000, 2000 };
 
             Assert.Equal(PrimaryOutcome.Pass, executive.Run(101, null));
 
@@ -50,6 +50,8 @@ public class PrelevelTests
             List<double> dac = executive.Bench.Unit.CalArrays["IQPrelevelRefArrayName"];
             Assert.True(dac[1] > 0 && dac[2] > dac[1]);
             Assert.Equal(dac[1] + 0.8 * (dac[2] - dac[1]), dac[0], 6);
+            // The repeated 2000 MHz takes the value just measured there.
+            Assert.Equal(dac[2], dac[3]);
         }
     }
 }

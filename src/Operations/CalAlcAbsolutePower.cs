@@ -363,17 +363,17 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
                     // desired 1.000 and measured 0.900 gives +5 counts. The setting is changed in
                     // place through SettingValue, so each try builds on the previous one.
                     var newSetting = ((desiredMeas - measValue) * ModOffsetHicor);
-                    // A corrected ref DAC value is applied here but is not written back into
-                    // mRefDacAtNomVernArray. That array keeps the value from findMidVRefDac.
+                    // The corrected ref DAC value is applied and replaces the one from
+                    // findMidVRefDac in mRefDacAtNomVernArray.
                     refDacIteration.ApplySetting(refDacIteration.SettingValue += newSetting);
+                    mRefDacAtNomVernArray[i] = refDacIteration.SettingValue;
 
                     measValue = MiscUtils.pround(mPMMeasObj.MakeMeas(freq_MHz) + attenValue, -3);
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "Ref Dac: " + refDacIteration.SettingValue + "\t Meas Power: " + measValue + "\t Desired Power: " + desiredMeas);
                 } while (Math.Abs(measValue - desiredMeas) > .03 && numTries < 4);
 
-                // numTries reaches 4 only when all four corrections ran. A result that converges
-                // on the fourth try is still counted as a fail here.
-                if (numTries == 4)
+                // A result still out of tolerance after all four corrections is a fail.
+                if (numTries == 4 && Math.Abs(measValue - desiredMeas) > .03)
                 {
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Minimal, "Unable to set Ref Dac to openLoopPower after 4 tires ...FAIL");
                     Status = PrimaryOutcome.Fail;
@@ -484,7 +484,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
                 if (Math.Abs(temporaryModOffsetMeas - mLastModOffsetPower + attenDeltaPower) > 1)
                 {
                     // Something went wrong and we're going to try again...
-                    iteration.ApplySetting(1.0);
+                    iteration.ApplySetting(mModOffsetArrayOpenLoop[i]);
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Minimal, "power Delta greater than expected (" + mLastModOffsetPower + " to " + temporaryModOffsetMeas + "... Trying again");
                     MiscUtils.sleep(1000);
                     temporaryModOffsetMeas = iteration.MakeMeas();

@@ -436,7 +436,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
             {
                 case "DC":
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Frequency: " + calStartFreq_MHz);
-                    passStatus = CalIqFreqOptimizations(calStartFreq_MHz, mAlcRefDacSettingObj.SettingLowerLimit, mAlcRefDacSettingObj.SettingUpperLimit, out alcRefDacSetting, out toleranceMultiplier, out delayMultiplier) && mPassStatus;
+                    passStatus = CalIqFreqOptimizations(calStartFreq_MHz, mAlcRefDacSettingObj.SettingLowerLimit, mAlcRefDacSettingObj.SettingUpperLimit, out alcRefDacSetting, out toleranceMultiplier, out delayMultiplier) && passStatus;
                     mAlcRefDacSettingObj.ApplySetting(alcRefDacSetting);
                     // Open ALC Loop
                     mDut.AlcOpen = true;

@@ -60,8 +60,8 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
             List<List<double>> myTwoDimDacArray = new List<List<double>>();
 
             // Tables are saved one after another in this fixed order. An exception in any fetch or
-            // write ends the sequence there, so later tables get no file, while files already
-            // written stay on disk.
+            // write ends the sequence there and the step fails, so later tables get no file, while
+            // files already written stay on disk.
             try
             {
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debugging, "Writing " + mNames.FrequencyIndexArrayName + " Array to csv file.");
@@ -245,9 +245,8 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
             }
             catch
             {
+                return Agilent.TMFramework.ComponentModel.PrimaryOutcome.Fail;
             }
-            // The step always reports Pass. The catch above discards every exception, so a failed
-            // read or write only shows up as a missing or stale CSV file.
             return Agilent.TMFramework.ComponentModel.PrimaryOutcome.Pass;
         }  // end UserRun
     } // end class

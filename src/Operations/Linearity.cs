@@ -128,6 +128,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
             mDut.UnlockLatch(mNames.AttenRouting); //Force 3-33 dB Attenuator into correct path
 
             mDut.UnlockLatch(mNames.AttenLatchName);  //Force 3-33 dB Attenuator into 0 dB
+            mDut.UnlockLatch(mNames.AlcSpeedupLatchName);
 
             // mPassStatus is cleared by any frequency that fails, so one bad point fails the whole
             // step.
@@ -311,8 +312,8 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
                     judge = (!InTolerance(alcMeasurements, settingTolerance) && iterations < 15);
                 } while (judge);
 
-                // Reaching the 15-pass limit is reported as a failure to linearize.
-                if (iterations == 15)
+                // Reaching the 15-pass limit out of tolerance is reported as a failure to linearize.
+                if (iterations == 15 && !InTolerance(alcMeasurements, settingTolerance))
                 {
                     mPassStatus = false;
                     LoggingUtils.logErrorMessage("Linearity.PerformLinearityAdjust",string.Format("Unalbe to linearize alc after {0} adjustments!!", iterations));

@@ -409,7 +409,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
                 // preamp and 0 dB input attenuation. The difference, added to the hi term, gives
                 // the lo term, which carries the hi reference across the range change.
                 powerMeas = mSAMeasObj.MakeSettledMeas(0.02, 50);
-                mAlcUtil.SetupALCAttens(freqIndex, 39);
+                mAlcUtil.SetupALCAttens(mFreqIndexArray[freqIndex], 39);
                 mSpecAn.ResolutionBandwidth_MHz = 30E-6;
                 if ((attenCorrTheory < 3000) || mSpecAn.ModelNumber.Contains("N90")) {
                     mSpecAn.PreampOnState = true;

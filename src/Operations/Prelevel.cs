@@ -244,7 +244,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
             {
                 
                 // Points below 375 MHz, and repeats of the frequency just measured, are skipped. A
-                // skipped repeat keeps its initial 0 in the output array.
+                // skipped repeat takes the value of the point before it.
                 if (FreqArray[freqIndex] >= lv_LowestFreq && FreqArray[freqIndex] != liCurr_Freq)
                 {
                     if(freqIndex == 41)
@@ -272,12 +272,14 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
                     
                     DacRefArray[freqIndex] = lo_off_det_iter.ReadSetting();                    
 
-                    // increment progress bar
-                    IncrementProgress();                    
                     PauseService.Check(this);
                     
                 }
+                else if (FreqArray[freqIndex] == liCurr_Freq)
+                    DacRefArray[freqIndex] = DacRefArray[freqIndex - 1];
 
+                // increment progress bar
+                IncrementProgress();
             }
 
             for (int freqIndex = 0; freqIndex < numFreqs; freqIndex++)

@@ -67,16 +67,18 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.WrapperServices
                     {
                         try
                         {
-                            // A failure to find the device is swallowed here, so for a slug
-                            // request the result stays null and only the generic "no match"
-                            // exception can be thrown.
+                            // A failure to find the device is kept, as for the other types, and
+                            // rethrown only when the caller asks for throwing.
                             IDirectIO io = (IDirectIO)mEquipmentService.GetDevice(moduleName, typeof(IDirectIO));
                             if (io != null)
                             {
                                 result = new SlugAdjustmentDriver(io);
                             }
                         }
-                        catch { }
+                        catch (Exception e)
+                        {
+                            exception = e;
+                        }
 
                     }
                 }
