@@ -728,11 +728,12 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration
                 {
                     // A frequency that is skipped inherits every row and the boost of the column
                     // to its left. Column 0 keeps its zeros.
+                    if (mFreqIndex > 0)
+                        mIQBoostArray[mFreqIndex] = mIQBoostArray[mFreqIndex - 1];
                     for (mAmpIndex = 0; mAmpIndex < mRefDacArray.Count; mAmpIndex++)
                     {
                         if (mFreqIndex > 0)
                         {
-                            mIQBoostArray[mFreqIndex] = mIQBoostArray[mFreqIndex - 1];
                             mAT12TopsArrayOpenLoop[mAmpIndex][mFreqIndex] = mAT12TopsArrayOpenLoop[mAmpIndex][mFreqIndex - 1];
                             mAT3ArrayOpenLoop[mAmpIndex][mFreqIndex] = mAT3ArrayOpenLoop[mAmpIndex][mFreqIndex - 1];
 
