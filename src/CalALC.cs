@@ -108,16 +108,16 @@ base()
             }
 
 
-            mRefDac = new DacSetting(((ISourceAdjustment)mDut), mNames.AlcRefDacName,
+            mRefDac = new DacSetting(mDut, mNames.AlcRefDacName,
                 2048, 0, 4095, 1);
 
-            mModOffset = new DacSetting(((ISourceAdjustment)mDut), mNames.AlcModOffsetDacName,
+            mModOffset = new DacSetting(mDut, mNames.AlcModOffsetDacName,
                 2048, 0, 4095, 1);
 
-            mGroundAbus = new AbusMeas(((ISourceAdjustment)mDut), mNames.AbusGround,
+            mGroundAbus = new AbusMeas(mDut, mNames.AbusGround,
                 0, 0, 0, 2);
 
-            mDetAbus = new AbusMeas(((ISourceAdjustment)mDut), mNames.AbusALCLogger,
+            mDetAbus = new AbusMeas(mDut, mNames.AbusALCLogger,
                 0, 0, 0, 200);
 
             mGroundAbus.zeroAbus();
@@ -194,10 +194,10 @@ base()
                         // The row count is the table size divided by the number of frequency
                         // entries. Row count follows each call, so rows stay in step with rising
                         // power.
-                        for (int I = Convert.ToInt32(mRefDacBase);
-                            I < mRefDacBase + (mRefDacArraysize / mRfChainIndexArray.Count); I++)
+                        for (int powerLevel = Convert.ToInt32(mRefDacBase);
+                            powerLevel < mRefDacBase + (mRefDacArraysize / mRfChainIndexArray.Count); powerLevel++)
                         {
-                            interpolatedValue = InterpolateArray(I, out interpolatedCal);
+                            interpolatedValue = InterpolateArray(powerLevel, out interpolatedCal);
 
                             mRefDacArray[count][mFreqIndex] =
                                 interpolatedValue;
@@ -231,7 +231,6 @@ base()
                     }
                     catch
                     {
-                        mFreqIndex = mFreqIndex;
                     }
                 }
             }
@@ -340,10 +339,10 @@ base()
                         }
                         else
                         {
-                            interpolatedValue = MiscUtils.linearInterpolate((double)powerLevel,
+                            interpolatedValue = MiscUtils.linearInterpolate(powerLevel,
                                 mPowerLevels[powCounter - 1], mRefDacLevels[powCounter - 1],
                                 mPowerLevels[powCounter], mRefDacLevels[powCounter]);
-                            detectorV = MiscUtils.linearInterpolate((double)powerLevel,
+                            detectorV = MiscUtils.linearInterpolate(powerLevel,
                                 mPowerLevels[powCounter - 1], mDetectorLevels[powCounter - 1],
                                 mPowerLevels[powCounter], mDetectorLevels[powCounter]);
                         }
@@ -382,12 +381,12 @@ base()
 
             MiscUtils.sleep(10);
 
-            double temp = MiscUtils.pround(mSAMeas.MakeMeas(), -3);
+            double xCalPower = MiscUtils.pround(mSAMeas.MakeMeas(), -3);
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium,
-                "First xCal power meas: " + (temp).ToString());
+                "First xCal power meas: " + xCalPower.ToString());
             // Below -40 dBm the signal is taken as absent, and the frequency fails before any
             // stepping.
-            if (temp < -40)
+            if (xCalPower < -40)
             {
                 LoggingUtils.logErrorMessage("MeasurePowerAtDacSettings",
                     "Measured xCal Power is too low!");
@@ -419,9 +418,8 @@ base()
                 else
                     SlugUtilities.NullIQOffsets(mDut);
                 mAlcutils.SetupALCAttens(mRfChainIndexArray[mFreqIndex], mRefDacLevels[i]);
-                ((Agilent.Etms.MeasurementDrivers.Interfaces.IInstrument)mDut).OperationComplete();
+                mDut.OperationComplete();
                 MiscUtils.sleep(100);
-                bool u = mDut.unleveled;
                 if (mDut.unleveled)
                     mAlcutils.MinimizeIntV(mRefDacLevels[i]);
 
