@@ -139,7 +139,6 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration
             // The ref-DAC base from cal replaces the -29 default. Every row index below is
             // converted to dBm with it.
             mRefDacBase = Convert.ToInt32(mDut.ReadCal(mNames.RefDacBaseArrayName, 0), CultureInfo.InvariantCulture);
-            mRefDacBase = Convert.ToInt32(mDut.ReadCal(mNames.RefDacBaseArrayName, 0), CultureInfo.InvariantCulture);
             mIQBoostArray = new List<double>(zeroes.ToArray());
 
             mAT1Current = new List<double>(zeroes.ToArray());
@@ -762,7 +761,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration
         }//end of UserRun
         #endregion //UserRun
 
-        #region ALCAttens/DriveIttV
+        #region ALCAttens/DriveIntV
 
         /// <summary>
         /// Records the current AT1/AT2/Tops1/Tops2 as one merged word, plus AT3, at the current
@@ -905,7 +904,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration
 
             return Convert.ToInt16(calValueInBinary, 2);
         }
-        #endregion //ALCAttens/DriveIttV
+        #endregion //ALCAttens/DriveIntV
 
  
     }
