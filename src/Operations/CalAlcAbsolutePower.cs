@@ -309,8 +309,8 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
             double powerAtNomVernHi = 10; //defaul 10
             double powerAtNomVernLo = -20;
             double ModOffsetHicor = 50;
-            ((ISourceAdjustment)mDut).Frequency_MHz = (freq_MHz != 375.0) ? freq_MHz : 375.001;
-            ((IPowerSensor)mPowerMeter).Frequency_MHz = freq_MHz;
+            mDut.Frequency_MHz = (freq_MHz != 375.0) ? freq_MHz : 375.001;
+            mPowerMeter.Frequency_MHz = freq_MHz;
 
             // Ensure that the tracking converter is closed -- ReadModOffset() requires this
             mDut.WriteLatch(mNames.AlcOpenLoopLatchHi, 1);
@@ -429,9 +429,9 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
         private Double RefDacSanity(int i)
         {
             double refDacNew;
-            double refDaCchange = mRefDacAtNomVernArray[i] - mRefDacAtNomVernArray[i - 1];
-            if (refDaCchange == 0) refDacNew = mPowerAtNomVernArray[i - 1];
-            else refDacNew = mPowerAtNomVernArray[i - 1] + (refDaCchange) / 50;
+            double refDacChange = mRefDacAtNomVernArray[i] - mRefDacAtNomVernArray[i - 1];
+            if (refDacChange == 0) refDacNew = mPowerAtNomVernArray[i - 1];
+            else refDacNew = mPowerAtNomVernArray[i - 1] + refDacChange / 50;
             return refDacNew;
         }
 
@@ -614,8 +614,8 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
 
         private void ZeroSensor()
         {
-            double tmp = mDut.ReadLatch(mNames.AttenLatchName);
-            double tmpRouting = mDut.ReadLatch(mNames.AttenRouting);
+            double savedAttenLatch = mDut.ReadLatch(mNames.AttenLatchName);
+            double savedAttenRouting = mDut.ReadLatch(mNames.AttenRouting);
 
             mDut.UnlockLatch(mNames.AttenLatchName);
             mDut.UnlockLatch(mNames.AttenRouting);
@@ -632,8 +632,8 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
 
             mPowerMeter.OperationComplete();
 
-            mDut.WriteLatch(mNames.AttenRouting, tmpRouting);
-            mDut.WriteLatch(mNames.AttenLatchName, tmp);
+            mDut.WriteLatch(mNames.AttenRouting, savedAttenRouting);
+            mDut.WriteLatch(mNames.AttenLatchName, savedAttenLatch);
 
             mDut.LockLatch(mNames.AttenLatchName);
             mDut.LockLatch(mNames.AttenRouting);
