@@ -149,7 +149,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
             bool passStatus = mDut.GetErrorText() != "";
             // Set the Q and I Vernier DACs so the I and Q gains are centered.
             double qAndIDac = 384.0;
-            double kFeedsparDacFs = 1407.0;
+            double kFeldsparDacFs = 1407.0;
             double gainDacVernSetting = 0;
             mDut.WriteLatch(mNames.IGainDacName, (int)gainDacVernSetting);
             mDut.WriteLatch(mNames.QGainDacName, (int)gainDacVernSetting);
@@ -157,8 +157,8 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
             // later to normalize the results of the IqGainDac corrections.
             double avgIAmMeas = makeIqDeltMeas(mNames.AbusI);
             double avgQAmMeas = makeIqDeltMeas(mNames.AbusQ);
-            double unCorrectedIgainForced = avgIAmMeas * kFeedsparDacFs / qAndIDac;
-            double unCorrectedQgainForced = avgQAmMeas * kFeedsparDacFs / qAndIDac;
+            double unCorrectedIgainForced = avgIAmMeas * kFeldsparDacFs / qAndIDac;
+            double unCorrectedQgainForced = avgQAmMeas * kFeldsparDacFs / qAndIDac;
             // This loop takes a measurement at several nomnal Vernier DAC
             // settings, the nom-vernier settings are in powers of 2.
             passStatus = true;
@@ -169,7 +169,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
             {
                 // Actual gain of I or Q channel at an arbitrary vernier dac
                 // setting:
-                double gainAtNomVern = (vernDacNomSetting + qAndIDac) / kFeedsparDacFs;
+                double gainAtNomVern = (vernDacNomSetting + qAndIDac) / kFeldsparDacFs;
                 double forcedGain = gainAtNomVern * unCorrectedIgainForced;
                 double forcedGainQ = gainAtNomVern * unCorrectedQgainForced;
                 // make a measurement and evaluate the result
@@ -212,8 +212,8 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
             bool passStatus = true;
             double alcRefDacSettingInterp = 0;
             double alcRefDacSettingOffset = 0;
-            int lowerFrequencyIndex = MiscUtils.findIndexLowerBound(mIQFreqIndexArray, (double)frequency);
-            alcRefDacSettingInterp = MiscUtils.linearInterpolate((double)frequency, mIQFreqIndexArray[lowerFrequencyIndex], mIQRefDacNomVernArray[lowerFrequencyIndex], mIQFreqIndexArray[lowerFrequencyIndex + 1], mIQRefDacNomVernArray[lowerFrequencyIndex + 1]);
+            int lowerFrequencyIndex = MiscUtils.findIndexLowerBound(mIQFreqIndexArray, frequency);
+            alcRefDacSettingInterp = MiscUtils.linearInterpolate(frequency, mIQFreqIndexArray[lowerFrequencyIndex], mIQRefDacNomVernArray[lowerFrequencyIndex], mIQFreqIndexArray[lowerFrequencyIndex + 1], mIQRefDacNomVernArray[lowerFrequencyIndex + 1]);
             if (frequency < 350)
             {
                 alcRefDacSettingOffset = -500;
@@ -377,7 +377,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
 
 
             bool isExtrapolate = true;
-            MiscUtils.FillArrayWithNewIndex(out mIQRefDacNomVernArray, mIQRefDacNomVernArray, mIQFreqIndexArray, refDacAtNomVernArray, freqIndexArray, (double)mFreqLowerBound, (double)mFreqUpperBound, isExtrapolate);
+            MiscUtils.FillArrayWithNewIndex(out mIQRefDacNomVernArray, mIQRefDacNomVernArray, mIQFreqIndexArray, refDacAtNomVernArray, freqIndexArray, mFreqLowerBound, mFreqUpperBound, isExtrapolate);
 
             double currentSetting = 2048;
             double settingMin = 0;
@@ -467,7 +467,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
                     mQOffsetMinimizeOffsetIterationObj.SettingValue = mQOffsetMinimizeOffsetIterationObj.ReadSetting();
                     MiscUtils.sleep(100);
                     mDut.OperationComplete();
-                    passStatus = (CalIqRfOutputSingleFreq(ref alcFailureCounter, ref quadFailureCounter, ref gainFailureCounter, ref iOffFailureCounter, ref qOffFailureCounter, adjustAlc, adjustQuad, adjustGain, adjustIOff, adjustQOff) ? true : false) && passStatus;
+                    passStatus = CalIqRfOutputSingleFreq(ref alcFailureCounter, ref quadFailureCounter, ref gainFailureCounter, ref iOffFailureCounter, ref qOffFailureCounter, adjustAlc, adjustQuad, adjustGain, adjustIOff, adjustQOff) && passStatus;
                     PauseService.Check(this);
                     break;
                 default:
@@ -492,17 +492,17 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
                         mDut.WriteCalArray(mNames.IQGainImbalanceArrayName, mCalIQGainImbArray);
                     }
                     // Determine the correct indexes for the start and stop frequencies. Otherwise, set the start and stop index to the whole array.
-                    int freqLleLimitIndex = MiscUtils.findIndexLowerBound(mIQFreqIndexArray, calStartFreq_MHz);
-                    int freqUleLimitIndex;
+                    int freqLowerLimitIndex = MiscUtils.findIndexLowerBound(mIQFreqIndexArray, calStartFreq_MHz);
+                    int freqUpperLimitIndex;
                     if (mIQFreqIndexArray.Contains(calStopFreq_MHz))
-                        freqUleLimitIndex = mIQFreqIndexArray.IndexOf(calStopFreq_MHz);
+                        freqUpperLimitIndex = mIQFreqIndexArray.IndexOf(calStopFreq_MHz);
                     else
-                        freqUleLimitIndex = MiscUtils.findIndexLowerBound(mIQFreqIndexArray, calStopFreq_MHz) + 1;
-                    freqLleLimitIndex = MiscUtils.clip(freqLleLimitIndex, 0, freqUleLimitIndex);
-                    freqUleLimitIndex = MiscUtils.clip(freqUleLimitIndex, freqLleLimitIndex, iqGainHardwareCalDataSize);
+                        freqUpperLimitIndex = MiscUtils.findIndexLowerBound(mIQFreqIndexArray, calStopFreq_MHz) + 1;
+                    freqLowerLimitIndex = MiscUtils.clip(freqLowerLimitIndex, 0, freqUpperLimitIndex);
+                    freqUpperLimitIndex = MiscUtils.clip(freqUpperLimitIndex, freqLowerLimitIndex, iqGainHardwareCalDataSize);
                     mDut.OperationComplete();
                     PauseService.Check(this);
-                    for (int i = freqLleLimitIndex; i <= freqUleLimitIndex; i++)
+                    for (int i = freqLowerLimitIndex; i <= freqUpperLimitIndex; i++)
                     {
                         if (!passStatus)
                             break;
@@ -510,7 +510,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
                             break;
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Frequency(MHz): " + mIQFreqIndexArray[i]);
                         mDut.Frequency_MHz = mIQFreqIndexArray[i];
-                        passStatus = (!CalIqFreqOptimizations(mIQFreqIndexArray[i], mAlcRefDacSettingObj.SettingLowerLimit, mAlcRefDacSettingObj.SettingUpperLimit, out alcRefDacSetting, out toleranceMultiplier, out delayMultiplier) ? false : true) && passStatus;
+                        passStatus = CalIqFreqOptimizations(mIQFreqIndexArray[i], mAlcRefDacSettingObj.SettingLowerLimit, mAlcRefDacSettingObj.SettingUpperLimit, out alcRefDacSetting, out toleranceMultiplier, out delayMultiplier) && passStatus;
                         mAlcRefDacSettingObj.ApplySetting(alcRefDacSetting);
                         // Open ALC Loop
                         mDut.AlcOpen = true;
@@ -544,7 +544,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
                             mQOffsetMinimizeOffsetIterationObj.ApplySetting(mCalQOffsetArray[i - 1]);
                         }
 
-                        passStatus = (CalIqRfOutputSingleFreq(ref alcFailureCounter, ref quadFailureCounter, ref gainFailureCounter, ref iOffFailureCounter, ref qOffFailureCounter, adjustAlc, adjustQuad, adjustGain, adjustIOff, adjustQOff) ? true : false) && passStatus;
+                        passStatus = CalIqRfOutputSingleFreq(ref alcFailureCounter, ref quadFailureCounter, ref gainFailureCounter, ref iOffFailureCounter, ref qOffFailureCounter, adjustAlc, adjustQuad, adjustGain, adjustIOff, adjustQOff) && passStatus;
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Frequency: " + mIQFreqIndexArray[i]);
                         if (MiscUtils.CheckLimits(mCalIQQuadImbArray[i], mIQQuadMinimizeOffsetIterationObj.SettingLowerLimit, mIQQuadMinimizeOffsetIterationObj.SettingUpperLimit))
                             mCalIQQuadImbArray[i] = mIQQuadMinimizeOffsetIterationObj.SettingValue;
@@ -575,9 +575,9 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Silent, "IQ QOff calibration data out of allowable range.");
                         }
                         PauseService.Check(this);
-                        passStatus = (CheckAndClearErrors() ? false : true) && passStatus;
+                        passStatus = !CheckAndClearErrors() && passStatus;
                     }
-                    passStatus = (CheckAndClearErrors() ? false : true) && passStatus;
+                    passStatus = !CheckAndClearErrors() && passStatus;
                     if (passStatus)
                     {
                         mDut.WriteCalArray(mNames.IQQuadratureArrayName, mCalIQQuadImbArray);
@@ -649,25 +649,25 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
                     if (adjustQuad)
                     {
                         mIQQuadMinimizeOffsetIterationObj.MeasValue = 0;
-                        passStatus = (IterationRoutines.minimizeOffset(mIQQuadMinimizeOffsetIterationObj, out quadNumIterationsLocal, out gainNumIterationsLocal) ? true : false) && passStatus;
+                        passStatus = IterationRoutines.minimizeOffset(mIQQuadMinimizeOffsetIterationObj, out quadNumIterationsLocal, out gainNumIterationsLocal) && passStatus;
                     }
 
                     if (adjustGain)
                     {
                         mIQGainMinimizeOffsetIterationObj.MeasValue = 0;
-                        passStatus = (IterationRoutines.minimizeOffset(mIQGainMinimizeOffsetIterationObj, out quadNumIterationsLocal, out gainNumIterationsLocal) ? true : false) && passStatus;
+                        passStatus = IterationRoutines.minimizeOffset(mIQGainMinimizeOffsetIterationObj, out quadNumIterationsLocal, out gainNumIterationsLocal) && passStatus;
                     }
 
                     if (adjustIOff)
                     {
                         mIOffsetMinimizeOffsetIterationObj.MeasValue = 0;
-                        passStatus = (IterationRoutines.minimizeOffset(mIOffsetMinimizeOffsetIterationObj, out quadNumIterationsLocal, out gainNumIterationsLocal) ? true : false) && passStatus;
+                        passStatus = IterationRoutines.minimizeOffset(mIOffsetMinimizeOffsetIterationObj, out quadNumIterationsLocal, out gainNumIterationsLocal) && passStatus;
                     }
 
                     if (adjustQOff)
                     {
                         mQOffsetMinimizeOffsetIterationObj.MeasValue = 0;
-                        passStatus = (IterationRoutines.minimizeOffset(mQOffsetMinimizeOffsetIterationObj, out quadNumIterationsLocal, out gainNumIterationsLocal) ? true : false) && passStatus;
+                        passStatus = IterationRoutines.minimizeOffset(mQOffsetMinimizeOffsetIterationObj, out quadNumIterationsLocal, out gainNumIterationsLocal) && passStatus;
                     }
 
                     if (Math.Abs(mIQQuadMinimizeOffsetIterationObj.MakeMeas()) < mIQQuadMinimizeOffsetIterationObj.Tolerance * toleranceMultiplier)
@@ -717,22 +717,22 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
 
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Loop Number: " + loopNumber);
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Quad Delta: " + mIQQuadMinimizeOffsetIterationObj.MeasValue);
-                    if (Math.Abs((double)mIQQuadMinimizeOffsetIterationObj.MeasValue) < (mIQQuadMinimizeOffsetIterationObj.Tolerance * toleranceMultiplier))
+                    if (Math.Abs(mIQQuadMinimizeOffsetIterationObj.MeasValue) < (mIQQuadMinimizeOffsetIterationObj.Tolerance * toleranceMultiplier))
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Passed");
                     else
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Failed");
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Gain Delta: " + mIQGainMinimizeOffsetIterationObj.MeasValue);
-                    if (Math.Abs((double)mIQGainMinimizeOffsetIterationObj.MeasValue) < (mIQGainMinimizeOffsetIterationObj.Tolerance * toleranceMultiplier))
+                    if (Math.Abs(mIQGainMinimizeOffsetIterationObj.MeasValue) < (mIQGainMinimizeOffsetIterationObj.Tolerance * toleranceMultiplier))
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Passed");
                     else
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Failed");
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "IOff Delta: " + mIOffsetMinimizeOffsetIterationObj.MeasValue);
-                    if (Math.Abs((double)mIOffsetMinimizeOffsetIterationObj.MeasValue) < (mIOffsetMinimizeOffsetIterationObj.Tolerance * toleranceMultiplier))
+                    if (Math.Abs(mIOffsetMinimizeOffsetIterationObj.MeasValue) < (mIOffsetMinimizeOffsetIterationObj.Tolerance * toleranceMultiplier))
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Passed");
                     else
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Failed");
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "QOff Delta: " + mQOffsetMinimizeOffsetIterationObj.MeasValue);
-                    if (Math.Abs((double)mQOffsetMinimizeOffsetIterationObj.MeasValue) < (mQOffsetMinimizeOffsetIterationObj.Tolerance * toleranceMultiplier))
+                    if (Math.Abs(mQOffsetMinimizeOffsetIterationObj.MeasValue) < (mQOffsetMinimizeOffsetIterationObj.Tolerance * toleranceMultiplier))
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Passed");
                     else
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.AllInfo, "Failed");
