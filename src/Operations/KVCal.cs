@@ -76,13 +76,13 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
                     {
                         mDut.Frequency_MHz = mFreqArray[i];
                         mDut.HostTakeSweep();
-                        MiscUtils.sleep((short)10);
+                        MiscUtils.sleep(10);
 
                         vTune1 = mVtune.MakeMeas();
 
                         mDut.Frequency_MHz = mFreqArray[i] + 10.0;
                         mDut.HostTakeSweep();
-                        MiscUtils.sleep((short)10);
+                        MiscUtils.sleep(10);
 
                         vTune2 = mVtune.MakeMeas();
                     }
@@ -91,13 +91,13 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
                         // 5925 MHz is an error, this prevents this error
                         mDut.Frequency_MHz = mFreqArray[i] - 10.0;
                         mDut.HostTakeSweep();
-                        MiscUtils.sleep((short)10);
+                        MiscUtils.sleep(10);
 
                         vTune1 = mVtune.MakeMeas();
 
                         mDut.Frequency_MHz = mFreqArray[i];
                         mDut.HostTakeSweep();
-                        MiscUtils.sleep((short)10);
+                        MiscUtils.sleep(10);
 
                         vTune2 = mVtune.MakeMeas();
                     }
