@@ -247,9 +247,9 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
             }
 
            string FlatnessFileName = @"C:\" + mNames.AttenFlatnessArrayName + ".csv";
-            Agilent.Apa.MfgTools.SlugUtils.SlugUtilities.WriteCalArrayToFile(mDut, FlatnessFileName, mAttenFlatnessArray);
+            SlugUtilities.WriteCalArrayToFile(mDut, FlatnessFileName, mAttenFlatnessArray);
            string SelectionFileName = @"C:\" + mNames.AttenSelectionArrayName + ".csv";
-            Agilent.Apa.MfgTools.SlugUtils.SlugUtilities.WriteCalArrayToFile(mDut, SelectionFileName, mAttenLatchArray);
+            SlugUtilities.WriteCalArrayToFile(mDut, SelectionFileName, mAttenLatchArray);
             // The CSV files are written before the unit memory, so a unit write failure still
             // leaves the files on disk.
             mDut.WriteCalArray(mNames.AttenFlatnessArrayName, mAttenFlatnessArray);
@@ -282,9 +282,9 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
             double corrSAMeasPwr;
             double corrdB = 0;
 
-            // The frequency in MHz doubles as the value checked against the 1000 MHz settle delay,
-            // the 10 MHz / 50 MHz continuity rule and the NumAverages 3000 MHz split.
-            double attenCorrTheory = mFreqIndexArray[freqIndex];
+            // The frequency in MHz is checked against the 1000 MHz settle delay, the 10 MHz /
+            // 50 MHz continuity rule and the NumAverages 3000 MHz split.
+            double freq_MHz = mFreqIndexArray[freqIndex];
 
             // Expected power at the analyzer, from the nominal vernier power less this step and
             // the flatness of the last step calibrated at this frequency. It only sets the
@@ -292,10 +292,10 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
             double powerLevelAtSa = mNomVernierPowerArray[freqIndex] - attenStep_dB - mAttenFlatnessArray[mPrevCalAttenIndex][freqIndex];
             double upperLimit = 15;
             double lowerLimit = 0;
-            mSpecAn.NumAverages = NumAverages(powerLevelAtSa, attenCorrTheory);	// Clean up line noise
+            mSpecAn.NumAverages = NumAverages(powerLevelAtSa, freq_MHz);	// Clean up line noise
 
             if (attenStep_dB < mXCalAttenLo) {
-                if (attenCorrTheory < 1000.00001)
+                if (freq_MHz < 1000.00001)
                     MiscUtils.sleep(100);
 
                 saPwrdBm = mSAMeasObj.MakeMeas();
@@ -331,7 +331,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
                 if (!passStatus & count == 3) {
                     this.Status = PrimaryOutcome.Fail;
                     mPassStatus = false;
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.PassFail, String.Format("Error: The 60 dB atten step and the low xcal differ by more than .1 dB. \nThis indicates that the power is not settling as it should after the Xcal"));
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.PassFail, "Error: The 60 dB atten step and the low xcal differ by more than .1 dB. \nThis indicates that the power is not settling as it should after the Xcal");
                 }
             }
 
@@ -341,29 +341,29 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
                 mPassStatus = false;
 		        this.Status = PrimaryOutcome.Fail;
                 s = "Freq(MHz): {0},  Atten: {1}, SA Power {2}, error: {3}";
-                s = String.Format(s, attenCorrTheory, attenStep_dB, saPwrdBm, corrSAMeasPwr);
+                s = String.Format(s, freq_MHz, attenStep_dB, saPwrdBm, corrSAMeasPwr);
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.PassFail, s);
-                s = String.Format("********** FAIL The attenuator correction was over the limit " +
-                    "This dut will FAIL");
+                s = "********** FAIL The attenuator correction was over the limit " +
+                    "This dut will FAIL";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.PassFail, s);
             } else if (freqIndex > 0) {
                 // The continuity check applies only when the previous calibrated frequency is
                 // under 50 MHz away and above 10 MHz. It sets mPassStatus but not Status, so the
                 // failure shows only in the final result.
-                if ((Math.Abs(corrSAMeasPwr - mAttenFlatnessArray[attenStepIndex][freqIndex - 1]) > 2) & (attenCorrTheory - mLastCalFreqMHz) < 50 &
-                        attenCorrTheory > 10) {
+                if ((Math.Abs(corrSAMeasPwr - mAttenFlatnessArray[attenStepIndex][freqIndex - 1]) > 2) & (freq_MHz - mLastCalFreqMHz) < 50 &
+                        freq_MHz > 10) {
                     mPassStatus = false;
                     s = "Freq(MHz): {0},  Atten: {1},  error: {2}, last freq error: {3}";
-                    s = String.Format(s, attenCorrTheory, attenStep_dB, corrSAMeasPwr, mAttenFlatnessArray[attenStepIndex][freqIndex - 1]);
+                    s = String.Format(s, freq_MHz, attenStep_dB, corrSAMeasPwr, mAttenFlatnessArray[attenStepIndex][freqIndex - 1]);
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.PassFail, s);
-                    s = String.Format("********** FAIL The attenuator correction was more than 2dB from the last frequency point for this attenuation. " +
-                        "This dut will FAIL");
+                    s = "********** FAIL The attenuator correction was more than 2dB from the last frequency point for this attenuation. " +
+                        "This dut will FAIL";
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.PassFail, s);
                 }
             }
 
             s = "Freq(MHz): {0},  Atten: {1}, SA Power {2}, correction: {3}";
-            s = String.Format(s, attenCorrTheory, attenStep_dB, saPwrdBm, corrSAMeasPwr);
+            s = String.Format(s, freq_MHz, attenStep_dB, saPwrdBm, corrSAMeasPwr);
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Status, s);
             // Rounded by pround with -3 and stored. mPrevCalAttenIndex then lets the next step
             // estimate its SA level from this one.
@@ -380,7 +380,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
             double powerDss = mNomVernierPowerArray[freqIndex] - atten_dB - mAttenFlatnessArray[4][freqIndex];
             double corrCalTermdB;
             double powerMeas;
-            double attenCorrTheory = mFreqIndexArray[freqIndex];
+            double freq_MHz = mFreqIndexArray[freqIndex];
             if (atten_dB == mXCalAttenHi) {
                 mSpecAn.NumAverages = 0;
                 mSpecAn.Attenuation_dB = 20;
@@ -394,7 +394,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
                 // measured power and the step. It aligns the SA reading with the unit's stored
                 // flatness.
                 corrCalTermdB = mAttenFlatnessArray[atnStepIdx][freqIndex] - mNomVernierPowerArray[freqIndex] + powerMeas + atten_dB;
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Status, "Finding Hi XCal at " + attenCorrTheory + " MHz.  xCalTerm = " + corrCalTermdB);
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Status, "Finding Hi XCal at " + freq_MHz + " MHz.  xCalTerm = " + corrCalTermdB);
                 // Below -50 dBm the unit lacks the power needed to derive the terms, so
                 // calibration aborts.
                 if (powerMeas < -50)
@@ -411,7 +411,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
                 powerMeas = mSAMeasObj.MakeSettledMeas(0.02, 50);
                 mAlcUtil.SetupALCAttens(mFreqIndexArray[freqIndex], 39);
                 mSpecAn.ResolutionBandwidth_MHz = 30E-6;
-                if ((attenCorrTheory < 3000) || mSpecAn.ModelNumber.Contains("N90")) {
+                if ((freq_MHz < 3000) || mSpecAn.ModelNumber.Contains("N90")) {
                     mSpecAn.PreampOnState = true;
                     MiscUtils.sleep(100);
                 }
@@ -419,7 +419,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
                 mPassStatus = mSpecAn.OperationComplete(3000) & mDut.OperationComplete(3000) & mPassStatus;
                 mXCalPowerMeasLo = mSAMeasObj.MakeSettledMeas(0.02, 50);
                 corrCalTermdB = mXCalPowerMeasLo - powerMeas + mXCalTermHi;
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Status, "Finding Lo XCal at " + attenCorrTheory + " MHz.  xCalTerm = " + corrCalTermdB);
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Status, "Finding Lo XCal at " + freq_MHz + " MHz.  xCalTerm = " + corrCalTermdB);
             } else
                 throw new Exception("Non Valid Cross Cal Attenuation, " + atten_dB + " dB, passed into Cross Cal routine");
             MiscUtils.sleep(100);
@@ -488,7 +488,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
 
             double desiredAtenStepCorrection;
             double desiredCorrection;
-            double pextAtenStepCorrection;
+            double nextAtenStepCorrection;
             double prevCorrectionError;
 
             int index = 1;
@@ -525,10 +525,10 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
                             }
                             if (nomCorr >= 4) {
                                 nextAtenStepCount = nomCorr - 4;
-                                pextAtenStepCorrection = Math.Abs(mNomVernierPowerArray[freqIndex] - nextAtenStepCount - mAttenFlatnessArray[Convert.ToInt32(((nextAtenStepCount) / 2) + 1)][freqIndex] - i);
+                                nextAtenStepCorrection = Math.Abs(mNomVernierPowerArray[freqIndex] - nextAtenStepCount - mAttenFlatnessArray[Convert.ToInt32(((nextAtenStepCount) / 2) + 1)][freqIndex] - i);
                             } else {
                                 nextAtenStepCount = 0;
-                                pextAtenStepCorrection = 999;
+                                nextAtenStepCorrection = 999;
                             }
                             if (nomCorr < mAttenMaxVal) {
                                 atenStepCount = nomCorr + 2;
@@ -540,8 +540,8 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
                             double correctionError = desiredCorrection;
                             // The best of nominal-4, nominal-2, nominal and nominal+2 dB is chosen
                             // by smallest absolute error. Ties go to the earlier candidate.
-                            if (pextAtenStepCorrection < prevCorrectionError) {
-                                correctionError = pextAtenStepCorrection;
+                            if (nextAtenStepCorrection < prevCorrectionError) {
+                                correctionError = nextAtenStepCorrection;
                                 prevAtenStepCorrection = nextAtenStepCount;
                             } else {
                                 correctionError = prevCorrectionError;
@@ -562,7 +562,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
                             index = 1;
                             selectedChainVal = AttenLatchVal((int)prevAtenStepCorrection);
                         }
-                        mAttenLatchArray[val][freqIndex] = (double)MergeAttenLatches(index, selectedChainVal);
+                        mAttenLatchArray[val][freqIndex] = MergeAttenLatches(index, selectedChainVal);
                         val++;
                 }
             } catch {
@@ -570,13 +570,13 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations {
             }
         }
         private int MergeAttenLatches(int bypass, int attenLatch) {
-            string two_to_nine = Convert.ToString(bypass, 2);
-            if (two_to_nine.Length > 1) { throw new Exception("int bypass1 is too big in MergeAttenLatches"); }
-            string zero_to_one = Convert.ToString(attenLatch, 2);
-            if (zero_to_one.Length > 10) throw new Exception("int attenLatch is too big in MergeAttenLatches");
+            string bypassBits = Convert.ToString(bypass, 2);
+            if (bypassBits.Length > 1) { throw new Exception("int bypass1 is too big in MergeAttenLatches"); }
+            string attenLatchBits = Convert.ToString(attenLatch, 2);
+            if (attenLatchBits.Length > 10) throw new Exception("int attenLatch is too big in MergeAttenLatches");
             // The result is the attenuator latch bits with the bypass bit appended as the least
             // significant bit. The attenuator value may use at most 10 bits.
-            string bin = zero_to_one + two_to_nine;
+            string bin = attenLatchBits + bypassBits;
             return Convert.ToInt16(bin, 2);
         }
 
