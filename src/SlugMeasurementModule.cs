@@ -102,7 +102,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal,"End Time - " + DateTime.Now.ToString());
         }
 
-        #endregion Assmeble/Setup/Cleanup
+        #endregion Assemble/Setup/Cleanup
 
 
         /// <summary>

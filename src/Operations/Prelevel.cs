@@ -11,7 +11,7 @@ using Agilent.Apa.MfgTools.SlugUtils;
 namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
 {
     /// <summary>
-    /// [SlugANCalPrelevelModule] Determine a calibrated power level by dc bias of the spiftfire modulator.
+    /// [SlugANCalPrelevelModule] Determine a calibrated power level by dc bias of the spitfire modulator.
     /// </summary>
     [CalTestAlgorithm(101, "IQPrelevel", OperationTypeEnum.Cal, OperationRecoverTypeEnum.Check)]
     public class Prelevel : SlugMeasurementModule
@@ -24,7 +24,7 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
         private string mPrelevelCalArrayName;
         private string mSw3DetName;
         private List<double> mFreqArray = new List<double>();
-        #region Constructois
+        #region Constructors
 
         /// <summary>
         /// constructor that accepts a container
@@ -121,13 +121,13 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
                 List<double> FreqVector = new List<double>(freqArr);
                 List<double> RefVector = new List<double>(refArr);
 
-            double liDacVal = (65535.0);				/*!<*  Starting value for minimizeOffsetIteration that uses spitfire det	*/
+            double liDacVal = 65535.0;				/*!<*  Starting value for minimizeOffsetIteration that uses spitfire det	*/
 
             double requestedOffset = 0.001;			/*!< Spitfire devDet_Offset should be less than 1mV		*/
             double lv_PrelevelDacSlope1 = 0.0;		/*!< slope of CalArray 102148								*/
             double lv_PrelevelDacSlope2 = 0.28;		/*!< slope of CalArray 102148								*/
-            double liSlopeToColdCorns = 2000.0;	/*!< 	Reference frequency for the slope measurement	*/
-            double lv_SpitfireScalar = 1.0, lv_DACslope2 = 2.0;	/*!<              */
+            double liSlopeRefFreq_MHz = 2000.0;	/*!< 	Reference frequency for the slope measurement	*/
+            double lv_SpitfireScalar = 1.0, lv_SpitfireScalarMax = 2.0;	/*!<              */
             double lv_DacDiff = 0.8;				/*!< Used for clipping */
             double lv_DacMin = 0.0;
             double lv_Meas, lv_refMeas;	/*!< */
@@ -222,17 +222,17 @@ namespace Agilent.CalTest.Modules.CRFSourceCalibration.Operations
             mDut.WriteLatch(mNames.SW3Latch, (int)Slug4VM.Sw.CLOSE);
             // SW3 is closed and the DAC is set to full scale before tuning at the slope frequency.
             lo_off_det_iter.ApplySetting(MAX_DAC_VALUE);
-            mDut.Frequency_MHz = liSlopeToColdCorns;
+            mDut.Frequency_MHz = liSlopeRefFreq_MHz;
             lv_state = IterationRoutines.minimizeOffset(spitfireDetZeroIter, out pos1, out pos2);
             // The measured drop from the LO-off baseline, divided by the reference level at 2000
             // MHz, scales every later target.
             lv_refMeas = lv_Spitfire_Det_with_LO_OFF - lo_off_det_iter.MakeMeas(); 
-            double lo_ref = MiscUtils.getCalArrayElementUsingIndex(liSlopeToColdCorns, RefVector, FreqVector, true);
+            double lo_ref = MiscUtils.getCalArrayElementUsingIndex(liSlopeRefFreq_MHz, RefVector, FreqVector, true);
             lv_SpitfireScalar = (lv_refMeas/lo_ref);
             // Scaling is limited to the range 0 to 0.8 divided by the reference. With the
             // reference 0.62637877 at 2000 MHz, the upper limit is about 1.277.
-            lv_DACslope2 = (lv_DacDiff/lo_ref); 
-            lv_SpitfireScalar = MiscUtils.clip(lv_SpitfireScalar, lv_DacMin, lv_DACslope2);
+            lv_SpitfireScalarMax = (lv_DacDiff/lo_ref); 
+            lv_SpitfireScalar = MiscUtils.clip(lv_SpitfireScalar, lv_DacMin, lv_SpitfireScalarMax);
 
             //progressBar...
             SetProgressBarTotalSteps(numFreqs);
